@@ -82,7 +82,7 @@ internal sealed class OpacitySlider : Control
         {
             // Out-of-range input is clamped, and ValueChanged fires only when the stored value
             // actually changes.
-            int clamped = Math.Clamp(value, _minimum, _maximum);
+            int clamped = Math.Min(Math.Max(value, _minimum), _maximum);
             if (clamped == _value)
             {
                 return;
@@ -257,7 +257,7 @@ internal sealed class OpacitySlider : Control
     {
         const int size = 12;
         // The thumb is kept fully inside the client area even at the ends of the track.
-        int left = Math.Clamp(thumbCenterX - (size / 2), 0, Math.Max(0, ClientSize.Width - size));
+        int left = Math.Min(Math.Max(thumbCenterX - (size / 2), 0), Math.Max(0, ClientSize.Width - size));
         int y = (ClientSize.Height - size) / 2;
         return new Rectangle(left, y, size, size);
     }
@@ -282,7 +282,7 @@ internal sealed class OpacitySlider : Control
         Rectangle track = GetTrackRect();
         // This is the inverse of ValueToX. For x = 80, the ratio is 72/112 and the value is 80 +
         // Round(112.5) = 80 + 112 = 192, since Math.Round rounds halves to even.
-        double ratio = (Math.Clamp(x, track.X, track.Right) - track.X) / (double)track.Width;
+        double ratio = (Math.Min(Math.Max(x, track.X), track.Right) - track.X) / (double)track.Width;
         Value = _minimum + (int)Math.Round(ratio * (_maximum - _minimum));
     }
 }

@@ -162,6 +162,14 @@ internal static class TrayController
         });
 
         _tray.ContextMenuStrip = menu;
+
+        // Left undisposed, the icon stays in the tray after exit, and Mono's finalizers touch the
+        // closed display at shutdown.
+        Application.ApplicationExit += (_, _) =>
+        {
+            menu.Dispose();
+            _tray.Dispose();
+        };
     }
 
     private static ToolStripMenuItem BuildBlockedProcessesMenu()
@@ -179,7 +187,7 @@ internal static class TrayController
     {
         menu.DropDownItems.Clear();
 
-        var currentBlockedProcesses = SettingsManager.CurrentAppSettings.BlockedProcesses ?? Rules.DefaultBlockedProcesses;
+        var currentBlockedProcesses = SettingsManager.CurrentAppSettings.BlockedProcesses ?? [.. Rules.DefaultBlockedProcesses];
 
         var menuItems = NormalizeBlockedProcesses(currentBlockedProcesses);
         if (menuItems.Count == 0)

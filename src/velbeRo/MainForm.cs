@@ -22,7 +22,7 @@ namespace velbeRo
             ShowInTaskbar = false;
             WindowState = FormWindowState.Minimized;
 
-            Load += (_, _) =>
+            Shown += (_, _) =>
             {
                 Hide();
             };
