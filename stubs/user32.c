@@ -91,7 +91,7 @@ long GetForegroundWindow(void)
     if (!d)
         return 0;
     XGetInputFocus(d, &focus, &revert);
-    if (focus == None || focus == PointerRoot)
+    if (focus == None || focus == PointerRoot || focus == DefaultRootWindow(d))
         return 0;
     /* The focus may sit in a child window; the top-level window is the one whose parent is the root. */
     XErrorHandler previous = begin_trap();
