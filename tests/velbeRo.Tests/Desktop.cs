@@ -120,6 +120,27 @@ public sealed class RunningProgram : IDisposable
 
     public ToolStripMenuItem Item(string text) => Menu.Items.OfType<ToolStripMenuItem>().Single(item => item.Text == text);
 
+    public ToolStripMenuItem Blocked(string text) =>
+        Item("Blocked processes").DropDownItems.OfType<ToolStripMenuItem>().Single(item => item.Text == text);
+
+    public string[] BlockedNames() => OnUi(() =>
+        Item("Blocked processes").DropDownItems.OfType<ToolStripMenuItem>().Where(item => item.Tag is string).Select(item => item.Text).ToArray());
+
+    /// <summary>
+    /// Types the input into the Add dialog and presses OK.
+    /// </summary>
+    public void AddBlocked(string input)
+    {
+        ClickLater(Blocked("Add..."));
+        var add = WaitForForm(form => form.Text == "Add blocked process");
+        OnUi(() =>
+        {
+            Descendants(add).OfType<TextBox>().Single().Text = input;
+            ((Button)add.AcceptButton).PerformClick();
+        });
+        X.WaitUntil(() => !add.Visible);
+    }
+
     public T OnUi<T>(Func<T> function) => (T)Form.Invoke(function);
 
     public void OnUi(Action action) => Form.Invoke(action);

@@ -9,6 +9,7 @@ public sealed class JobTests(RunningProgram program)
     public void StartShowsTheTrayMenuAndMakesOtherWindowsTranslucentWithinASecond()
     {
         Assert.True(RunningProgram.Tray!.Visible);
+        Assert.False(program.OnUi(() => program.Form.Visible));
         Assert.Equal(
             ["Enabled", "Foreground only", "Blocked processes", "Reset transparency", "Language", "About", "Exit"],
             program.OnUi(() => program.Menu.Items.OfType<ToolStripMenuItem>().Select(item => item.Text).ToArray()));
@@ -108,26 +109,17 @@ public sealed class JobTests(RunningProgram program)
     {
         using var window = new OtherWindow();
         X.WaitUntil(() => window.Opacity == X.Alpha(192));
-        var menu = program.Item("Blocked processes");
-        ToolStripMenuItem Entry(string text) => menu.DropDownItems.OfType<ToolStripMenuItem>().Single(item => item.Text == text);
-        string[] Entries() => menu.DropDownItems.OfType<ToolStripMenuItem>().Where(item => item.Tag is string).Select(item => item.Text).ToArray();
 
         // A quoted path gives the bare name, and the window is restored at once.
-        program.ClickLater(Entry("Add..."));
-        var add = RunningProgram.WaitForForm(form => form.Text == "Add blocked process");
-        program.OnUi(() =>
-        {
-            RunningProgram.Descendants(add).OfType<TextBox>().Single().Text = "\"/usr/bin/xmessage\"";
-            ((Button)add.AcceptButton).PerformClick();
-        });
+        program.AddBlocked("\"/usr/bin/xmessage\"");
         X.WaitUntil(() => program.Saved.BlockedProcesses?.Any(item => item.Name == "xmessage" && item.IsBlocked) == true);
         Assert.Equal(X.Alpha(255), window.Opacity);
 
-        Assert.Equal(X.Alpha(192), program.OnUi(() => { Entry("xmessage").PerformClick(); return window.Opacity; }));
+        Assert.Equal(X.Alpha(192), program.OnUi(() => { program.Blocked("xmessage").PerformClick(); return window.Opacity; }));
         Assert.False(program.Saved.BlockedProcesses!.Single(item => item.Name == "xmessage").IsBlocked);
-        Assert.Equal(X.Alpha(255), program.OnUi(() => { Entry("xmessage").PerformClick(); return window.Opacity; }));
+        Assert.Equal(X.Alpha(255), program.OnUi(() => { program.Blocked("xmessage").PerformClick(); return window.Opacity; }));
 
-        program.ClickLater(Entry("Remove..."));
+        program.ClickLater(program.Blocked("Remove..."));
         var remove = RunningProgram.WaitForForm(form => form.Text == "Remove blocked process");
         program.OnUi(() =>
         {
@@ -135,14 +127,14 @@ public sealed class JobTests(RunningProgram program)
             ((Button)remove.AcceptButton).PerformClick();
         });
         X.WaitUntil(() => program.Saved.BlockedProcesses!.All(item => item.Name != "xmessage"));
-        Assert.DoesNotContain("xmessage", program.OnUi(Entries));
+        Assert.DoesNotContain("xmessage", program.BlockedNames());
         X.WaitUntil(() => window.Opacity == X.Alpha(192));
 
-        program.OnUi(Entry("Reset to defaults").PerformClick);
+        program.OnUi(program.Blocked("Reset to defaults").PerformClick);
         Assert.Null(program.Saved.BlockedProcesses);
         Assert.Equal(
             Rules.DefaultBlockedProcesses.Select(item => item.Name).OrderBy(name => name, StringComparer.OrdinalIgnoreCase),
-            program.OnUi(Entries));
+            program.BlockedNames());
     }
 
     [Fact]

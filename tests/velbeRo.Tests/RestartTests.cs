@@ -65,6 +65,7 @@ public sealed class RestartTests : IDisposable
         UseMenu("Up Return");
 
         Assert.True(program.WaitForExit(10000));
+        Assert.Equal(0, program.ExitCode);
         Assert.Equal(X.Alpha(255), window.Opacity);
         Assert.True(File.Exists(ConfigFile));
     }

@@ -93,21 +93,12 @@ public sealed class RuleTests(RunningProgram program)
     [Fact]
     public void AddTakesTheBareNameAndTreatsBlankInputAsCancel()
     {
-        var menu = program.Item("Blocked processes");
-        string[] Entries() => menu.DropDownItems.OfType<ToolStripMenuItem>().Where(item => item.Tag is string).Select(item => item.Text).ToArray();
-        var before = program.OnUi(Entries);
+        var before = program.BlockedNames();
 
         string[] Add(string input)
         {
-            program.ClickLater(menu.DropDownItems.OfType<ToolStripMenuItem>().Single(item => item.Text == "Add..."));
-            var add = RunningProgram.WaitForForm(form => form.Text == "Add blocked process");
-            program.OnUi(() =>
-            {
-                RunningProgram.Descendants(add).OfType<TextBox>().Single().Text = input;
-                ((Button)add.AcceptButton).PerformClick();
-            });
-            X.WaitUntil(() => !add.Visible);
-            return program.OnUi(Entries);
+            program.AddBlocked(input);
+            return program.BlockedNames();
         }
 
         try
@@ -119,7 +110,7 @@ public sealed class RuleTests(RunningProgram program)
         }
         finally
         {
-            program.OnUi(menu.DropDownItems.OfType<ToolStripMenuItem>().Single(item => item.Text == "Reset to defaults").PerformClick);
+            program.OnUi(program.Blocked("Reset to defaults").PerformClick);
         }
     }
 
