@@ -95,9 +95,14 @@ public sealed class JobTests(RunningProgram program)
         {
             Assert.True(program.Saved.ForegroundOnly);
             X.WaitUntil(() => other.Opacity == X.Alpha(255) && focused.Opacity == X.Alpha(192));
+
+            // A focused window that is left alone leaves every window restored.
+            program.OnUi(() => SettingsManager.CurrentAppSettings.BlockedProcesses = [new() { Name = "xmessage" }]);
+            X.WaitUntil(() => focused.Opacity == X.Alpha(255));
         }
         finally
         {
+            program.OnUi(() => SettingsManager.CurrentAppSettings.BlockedProcesses = null);
             program.OnUi(item.PerformClick);
         }
 

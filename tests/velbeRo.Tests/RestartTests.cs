@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.IO;
 
 /// <summary>
 /// The jobs that end or restart the program run velbeRo.exe as a process of its own, on a display
@@ -94,23 +93,19 @@ public sealed class RestartTests : IDisposable
     {
         using var window = new OtherWindow(_display);
         Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile)!);
-        File.WriteAllText(ConfigFile, "{ \"Opacity\": 100, \"Language\": \"de\" }");
-        using (var program = StartProgram())
+
+        void StartAndExit(string config, string hotkey, string opacityText, byte alpha)
         {
-            Assert.EndsWith("Deckkraft: 39%", TrayText("Strg\\+Alt\\+T"));
-            X.WaitUntil(() => window.Opacity == X.Alpha(100));
+            File.WriteAllText(ConfigFile, config);
+            using var program = StartProgram();
+            Assert.EndsWith(opacityText, TrayText(hotkey));
+            X.WaitUntil(() => window.Opacity == X.Alpha(alpha));
             UseMenu("Up Return");
             Assert.True(program.WaitForExit(10000));
         }
 
-        File.WriteAllText(ConfigFile, "{ \"Opacity\": ");
-        using (var program = StartProgram())
-        {
-            Assert.EndsWith("Opacity: 75%", TrayText("Ctrl\\+Alt\\+T"));
-            X.WaitUntil(() => window.Opacity == X.Alpha(192));
-            UseMenu("Up Return");
-            Assert.True(program.WaitForExit(10000));
-        }
+        StartAndExit("{ \"Opacity\": 100, \"Language\": \"de\" }", "Strg\\+Alt\\+T", "Deckkraft: 39%", 100);
+        StartAndExit("{ \"Opacity\": ", "Ctrl\\+Alt\\+T", "Opacity: 75%", 192);
     }
 
     public void Dispose()

@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.IO;
 using System.Reflection;
 
 /// <summary>
@@ -36,7 +35,7 @@ public sealed class RuleTests(RunningProgram program)
         Press(slider, Keys.PageDown);
         Assert.Equal(80, slider.Value);
 
-        // The track runs from x = 8 to 120; its middle rounds 167.5 to even.
+        // The track runs from x = 8 to 120; at its middle 80 + 87.5 rounds to the even 168.
         Drag(slider, 64);
         Assert.Equal(168, slider.Value);
         Drag(slider, -40);
@@ -111,32 +110,6 @@ public sealed class RuleTests(RunningProgram program)
         finally
         {
             program.OnUi(program.Blocked("Reset to defaults").PerformClick);
-        }
-    }
-
-    [Fact]
-    public void ForegroundOnlyRestoresEveryWindowWhenTheFocusedOneIsIgnored()
-    {
-        using var focused = new OtherWindow();
-        using var other = new OtherWindow();
-        X.WaitUntil(() => other.Opacity == X.Alpha(192));
-        X.Run("xdotool", $"windowfocus --sync {focused.Id}");
-        program.OnUi(() =>
-        {
-            SettingsManager.CurrentAppSettings.BlockedProcesses = [new() { Name = "xmessage" }];
-            TransparencyEngine.ForegroundOnly = true;
-        });
-        try
-        {
-            X.WaitUntil(() => other.Opacity == X.Alpha(255) && focused.Opacity == X.Alpha(255));
-        }
-        finally
-        {
-            program.OnUi(() =>
-            {
-                SettingsManager.CurrentAppSettings.BlockedProcesses = null;
-                TransparencyEngine.ForegroundOnly = false;
-            });
         }
     }
 
