@@ -41,14 +41,15 @@ static int trap(Display *d, XErrorEvent *e)
     return 0;
 }
 
-/* Runs the requests made since begin_trap and tells whether any of them failed, so a window that has
- * gone meanwhile gives a failed call instead of ending the process. */
+/* Catches X errors from here to end_trap, so a window that has gone meanwhile gives a failed call
+ * instead of ending the process. */
 static XErrorHandler begin_trap(void)
 {
     trapped_error = 0;
     return XSetErrorHandler(trap);
 }
 
+/* Runs the requests made since begin_trap and tells whether any of them failed. */
 static int end_trap(Display *d, XErrorHandler previous)
 {
     XSync(d, False);

@@ -119,11 +119,11 @@ public sealed class RunningProgram : IDisposable
 
     public ToolStripMenuItem Item(string text) => Menu.Items.OfType<ToolStripMenuItem>().Single(item => item.Text == text);
 
-    public ToolStripMenuItem Blocked(string text) =>
-        Item("Blocked processes").DropDownItems.OfType<ToolStripMenuItem>().Single(item => item.Text == text);
+    private IEnumerable<ToolStripMenuItem> BlockedItems => Item("Blocked processes").DropDownItems.OfType<ToolStripMenuItem>();
 
-    public string[] BlockedNames() => OnUi(() =>
-        Item("Blocked processes").DropDownItems.OfType<ToolStripMenuItem>().Where(item => item.Tag is string).Select(item => item.Text).ToArray());
+    public ToolStripMenuItem Blocked(string text) => BlockedItems.Single(item => item.Text == text);
+
+    public string[] BlockedNames() => OnUi(() => BlockedItems.Where(item => item.Tag is string).Select(item => item.Text).ToArray());
 
     /// <summary>
     /// Types the input into the Add dialog and presses OK.
