@@ -204,6 +204,13 @@ internal sealed class OpacitySlider : Control
         Invalidate();
     }
 
+    protected override bool IsInputKey(Keys keyData)
+    {
+        // The arrow keys would otherwise count as dialog keys and move through the menu instead of
+        // reaching OnKeyDown.
+        return keyData is Keys.Left or Keys.Right || base.IsInputKey(keyData);
+    }
+
     protected override void OnKeyDown(KeyEventArgs e)
     {
         base.OnKeyDown(e);

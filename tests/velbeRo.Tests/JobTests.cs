@@ -25,6 +25,11 @@ public sealed class JobTests(RunningProgram program)
         var slider = program.OnUi(() => (OpacitySlider)program.Menu.Items.OfType<ToolStripControlHost>().Single().Control);
         try
         {
+            // The message loop hands an arrow key to the focused slider only if the slider asks for it.
+            var right = Message.Create(
+                program.OnUi(() => slider.Handle), 0x100 /* WM_KEYDOWN */, (IntPtr)Keys.Right, IntPtr.Zero);
+            Assert.Equal(PreProcessControlState.MessageNeeded, program.OnUi(() => slider.PreProcessControlMessage(ref right)));
+
             program.OnUi(() => RuleTests.Press(slider, Keys.Home));
             Assert.Equal("Opacity: 31%", program.OnUi(() => program.Menu.Items[0].Text));
             Assert.EndsWith("Opacity: 31%", RunningProgram.Tray!.Text);
