@@ -530,8 +530,8 @@ internal static class TrayController
 
         if (_tray?.ContextMenuStrip is not null)
         {
-            var is_found = _tray.ContextMenuStrip.Items.Find(_enabledItemName, true);
-            if (is_found.Length > 0 && is_found[0] is ToolStripMenuItem enabledItem)
+            var found = _tray.ContextMenuStrip.Items.Find(_enabledItemName, true);
+            if (found.Length > 0 && found[0] is ToolStripMenuItem enabledItem)
             {
                 enabledItem.Checked = enabled;
             }
