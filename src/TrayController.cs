@@ -189,8 +189,8 @@ internal static class TrayController
 
         var currentBlockedProcesses = SettingsManager.CurrentAppSettings.BlockedProcesses ?? [.. Rules.DefaultBlockedProcesses];
 
-        var menuItems = NormalizeBlockedProcesses(currentBlockedProcesses);
-        if (menuItems.Count == 0)
+        var entries = NormalizeBlockedProcesses(currentBlockedProcesses);
+        if (entries.Count == 0)
         {
             // This placeholder has no Tag, so it is left out when the handlers below collect
             // entries.
@@ -198,7 +198,7 @@ internal static class TrayController
         }
         else
         {
-            foreach (var blockedProcess in menuItems)
+            foreach (var blockedProcess in entries)
             {
                 // Tag holds the process name. Only Tag-bearing items are read back as list
                 // entries, which excludes the placeholder and the action items.
@@ -282,7 +282,7 @@ internal static class TrayController
         {
             // These names are captured when the menu is built. Add, remove and reset all rebuild
             // the menu, so the list stays current.
-            var processName = PromptForProcessToRemove(menuItems.Select(item => item.Name).ToList());
+            var processName = PromptForProcessToRemove(entries.Select(item => item.Name).ToList());
             if (processName is null)
             {
                 return;
@@ -310,7 +310,7 @@ internal static class TrayController
             RefreshBlockedProcessesMenu(menu);
         };
 
-        removeItem.Enabled = menuItems.Count > 0;
+        removeItem.Enabled = entries.Count > 0;
         menu.DropDownItems.Add(removeItem);
 
         var resetItem = new ToolStripMenuItem(LocalizationManager.Get("BlockedProcessesReset"));
