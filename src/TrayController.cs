@@ -87,8 +87,7 @@ internal static class TrayController
                 Code = languageCode,
                 Name = LocalizationManager.GetLanguageDisplayName(languageCode)
             })
-            .OrderBy(language => language.Name)
-            .ToList())
+            .OrderBy(language => language.Name))
         {
             var languageItem = new ToolStripMenuItem(language.Name)
             {
@@ -143,9 +142,9 @@ internal static class TrayController
         {
             string version = Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? LocalizationManager.Get("Unknown");
             MessageBox.Show(
-                $"velbeRo\n" +
+                "velbeRo\n" +
                 $"{LocalizationManager.Get("AboutVersion")} {version}\n" +
-                $"Copyright © 2026 Alex Sample\n\n" +
+                "Copyright © 2026 Alex Sample\n\n" +
                 $"{LocalizationManager.Get("AboutDescription")}\n\n" +
                 $"{LocalizationManager.Get("AboutHotkey")}: {LocalizationManager.Get("Hotkey")}",
                 LocalizationManager.Get("About"),
