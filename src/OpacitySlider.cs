@@ -103,10 +103,10 @@ internal sealed class OpacitySlider : Control
         Rectangle track = GetTrackRect();
         // A transparent back color has no usable shade, so the track colors come from the parent's
         // color.
-        Color parent = BackColor == Color.Transparent ? Parent?.BackColor ?? SystemColors.Control : BackColor;
-        Color trackFill = _hovering ? ControlPaint.LightLight(parent) : ControlPaint.Light(parent);
+        Color baseColor = BackColor == Color.Transparent ? Parent?.BackColor ?? SystemColors.Control : BackColor;
+        Color trackFill = _hovering ? ControlPaint.LightLight(baseColor) : ControlPaint.Light(baseColor);
         Color trackActive = _hovering ? ControlPaint.Light(ForeColor) : ForeColor;
-        Color trackBorder = _hovering ? ControlPaint.DarkDark(parent) : ControlPaint.Dark(parent);
+        Color trackBorder = _hovering ? ControlPaint.DarkDark(baseColor) : ControlPaint.Dark(baseColor);
         using var trackBrush = new SolidBrush(trackFill);
         using var activeBrush = new SolidBrush(trackActive);
         using var trackPen = new Pen(trackBorder);
